@@ -12,27 +12,27 @@ namespace Zaltario.UDMAPI.Tests
         private readonly ManagedBrowser browser = new ManagedBrowser();
         private readonly List<string> events = new List<string>();
 
-        public void data_inserted(string prop, List<string> row)
+        void IRowEvents.data_inserted(string prop, List<string> row)
         {
             events.Add("inserted " + prop + " " + string.Join(",", row));
         }
 
-        public void data_updated(string prop, List<string> before, List<string> after)
+        void IRowEvents.data_updated(string prop, List<string> before, List<string> after)
         {
             events.Add("updated " + prop + " " + string.Join(",", before) + " " + string.Join(",", after));
         }
 
-        public void data_removed(string prop, List<string> row)
+        void IRowEvents.data_removed(string prop, List<string> row)
         {
             events.Add("removed " + prop + " " + string.Join(",", row));
         }
 
-        public void establish()
+        void IRowEvents.establish()
         {
             events.Add("establish");
         }
 
-        public void schema_changed()
+        void IRowEvents.schema_changed()
         {
             events.Add("schema_changed");
         }
