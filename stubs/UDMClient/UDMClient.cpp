@@ -452,6 +452,18 @@ namespace
         return true;
     }
 
+    // Answers with the names that a map holds as its keys.
+    template <class Map> bool writeNames(void* handle, const Map& map)
+    {
+        Writer out = buffer(handle);
+        out.put<int32_t>(map.size());
+        for (const auto& entry : map)
+        {
+            out.text(entry.first);
+        }
+        return true;
+    }
+
     std::map<uint64_t, Object>::const_iterator findNamed(const std::string& type, const std::string& name)
     {
         load();
@@ -502,25 +514,13 @@ extern "C"
     int32_t UGetAllProperties(void* handle)
     {
         load();
-        Writer out = buffer(handle);
-        out.put<int32_t>(definitions.properties.size());
-        for (const auto& property : definitions.properties)
-        {
-            out.text(property.first);
-        }
-        return true;
+        return writeNames(handle, definitions.properties);
     }
 
     int32_t UGetAllTypes(void* handle)
     {
         load();
-        Writer out = buffer(handle);
-        out.put<int32_t>(definitions.parents.size());
-        for (const auto& type : definitions.parents)
-        {
-            out.text(type.first);
-        }
-        return true;
+        return writeNames(handle, definitions.parents);
     }
 
     int32_t UGetPropertyKeyTypes(void* handle, const char* prop)
