@@ -297,18 +297,12 @@ namespace
     {
         bool taken = false;
         uint8_t flag = 0;
-        uint16_t unit = 0;
         if (type == "String" || type == "Symbol")
             return in.text(str);
         if (type == "Bool")
         {
             taken = in.get(flag);
             str = flag ? "true" : "false";
-        }
-        else if (type == "Char")
-        {
-            taken = in.get(unit) && unit < 0x80;
-            str = std::string(1, static_cast<char>(unit));
         }
         else
         {
