@@ -458,11 +458,11 @@ namespace Zaltario.UDMAPI
 
         public String convert_string(UBase.UObject o)
         {
-            String str1 = o.Id.ToString();
-            String str2 = o.DynamicType.ToString();
+            String id_str = o.Id.ToString();
+            String type_str = o.DynamicType.ToString();
             UBase.Id id = new UBase.Id();
-            id.FromString(str1);
-            return id + ":" + str2;
+            id.FromString(id_str);
+            return id + ":" + type_str;
         }
 
         public String convert_string(DateTime dt)

@@ -85,9 +85,9 @@ namespace Zaltario.UDMAPI
                     return;
 
                 string property = ReadProperty(prop, propLength);
-                List<string> newRow = ReadRow(row, rowLength);
+                List<string> removedRow = ReadRow(row, rowLength);
 
-                rowEvents.data_removed(property, newRow);
+                rowEvents.data_removed(property, removedRow);
             }
         }
 
