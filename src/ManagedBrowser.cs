@@ -452,8 +452,7 @@ namespace Zaltario.UDMAPI
             UInt64 ubis_time;
             if (str == null || !UInt64.TryParse(str, out ubis_time) || ubis_time == 0) return default(DateTime);
             long ticks = (long)(ubis_time / 100);
-            DateTime time = new DateTime(ZaltarioTimeOrigin.Ticks + ticks);
-            return time;
+            return new DateTime(ZaltarioTimeOrigin.Ticks + ticks);
         }
 
         public String convert_string(UBase.UObject o)

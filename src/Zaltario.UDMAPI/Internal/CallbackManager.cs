@@ -117,8 +117,7 @@ namespace Zaltario.UDMAPI
         {
             byte[] propBuffer = new byte[propLength];
             Marshal.Copy(prop, propBuffer, 0, propLength);
-            var property = Encoding.UTF8.GetString(propBuffer, 0, propLength);
-            return property;
+            return Encoding.UTF8.GetString(propBuffer, 0, propLength);
         }
 
         private static List<string> ReadRow(IntPtr row, Int32 rowLength)
