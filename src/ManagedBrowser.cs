@@ -449,9 +449,9 @@ namespace Zaltario.UDMAPI
 
         public DateTime convert_datetime(String str)
         {
-            UInt64 ubis_time;
-            if (str == null || !UInt64.TryParse(str, out ubis_time) || ubis_time == 0) return default(DateTime);
-            long ticks = (long)(ubis_time / 100);
+            UInt64 zaltario_time;
+            if (str == null || !UInt64.TryParse(str, out zaltario_time) || zaltario_time == 0) return default(DateTime);
+            long ticks = (long)(zaltario_time / 100);
             return new DateTime(ZaltarioTimeOrigin.Ticks + ticks);
         }
 
